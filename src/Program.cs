@@ -14,6 +14,7 @@ namespace ID3CmdUtil
         static void Main(string[] args)
         {
             ParseParam(args);
+            if (path == null || embed && pic == null) { Console.Error.WriteLine("Usage: ID3CmdUtil [-c] [-e PICTURE] FOLDER"); Environment.Exit(1); }
 
             foreach (var item in System.IO.Directory.EnumerateFiles(path, "*.mp3"))
             {
@@ -30,7 +31,7 @@ namespace ID3CmdUtil
         {
             Mp3File mp3 = new Mp3File(filename);
             TagHandler tag = mp3.TagHandler;
-            tag.Picture = System.Drawing.Image.FromFile(pic);
+            using (var image = System.Drawing.Image.FromFile(pic)) tag.Picture = image;
             mp3.Update();
         }
 
@@ -45,10 +46,7 @@ namespace ID3CmdUtil
                         break;
                     case "-e":
                         embed = true;
-                        // The picture path is taken from the next argument; "-e" given last reads
-                        // past the end and throws.
-                        i++;
-                        pic = args[i];
+                        if (++i < args.Length) pic = args[i];
                         break;
                     // Any other argument replaces the folder path, so the last one wins.
                     default:
